@@ -1,0 +1,7 @@
+namespace LoadingSequencer.Src
+{
+    public interface IDependencyMap
+    {
+        void AddDependency(string operationName, string dependency);
+    }
+}

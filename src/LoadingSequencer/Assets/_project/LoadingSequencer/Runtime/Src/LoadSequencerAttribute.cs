@@ -1,0 +1,19 @@
+using System;
+
+namespace LoadingSequencer.Src
+{
+    public class LoadSequencerAttribute : Attribute
+    {
+        public string OperationName { get; private set; }
+        public string OperationGroup { get; private set; }
+
+        public LoadSequencerAttribute(string operationName = null, string operationGroup = null)
+        {
+            OperationName = operationName;
+            if (!string.IsNullOrEmpty(operationGroup))
+            {
+                OperationGroup = operationGroup;
+            }
+        }
+    }
+}
