@@ -10,6 +10,7 @@ namespace LoadingSequencer.Src
         public LoadSequencerAttribute(string operationName = null, string operationGroup = null)
         {
             OperationName = operationName;
+            OperationGroup = LoadSequencer.DEFAULT_GROUP_NAME;
             if (!string.IsNullOrEmpty(operationGroup))
             {
                 OperationGroup = operationGroup;
