@@ -100,8 +100,7 @@ namespace LoadingSequencer.Tests
             Assert.NotNull(sequencer.GetOperationFor("RegisteredSystem.Stop").SynchronousFunction);
             Assert.Same(sequencer.GetOperationFor("RegisteredSystem.MainThread"), Assert.Single(sequencer.GetOperations(LoadSequencer.PRE_LOAD_GROUP_NAME)));
             Assert.NotNull(sequencer.GetOperationFor("RegisteredSystem.MainThread").SynchronousFunction);
-            List<Operation> started = sequencer.GetOperations(SystemStartAttribute.GROUP_NAME);
-            Assert.Equal(2, started.Count);
+            Assert.Equal(2, sequencer.GetOperations(SystemStartAttribute.GROUP_NAME).Count);
             Assert.NotNull(sequencer.GetOperationFor("RegisteredSystem.StartAsync").TaskFunction);
             Assert.NotNull(sequencer.GetOperationFor("RegisteredSystem.StartWithState").AsyncFunction);
 
