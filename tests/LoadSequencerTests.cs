@@ -44,6 +44,7 @@ namespace LoadingSequencer.Tests
             [LoadSequencer("Load")]
             private OperationExecutionState Load()
             {
+                State.AddPendingTask(Task.CompletedTask);
                 State.AddPendingTask(Download.Task);
                 State.AddPendingTask();
                 return State;
@@ -54,6 +55,7 @@ namespace LoadingSequencer.Tests
         {
             [LoadSequencer("Faults", "Faults")] private Task Faults() => Task.FromException(new InvalidOperationException("faulted"));
             [LoadSequencer("Throws", "Throws")] private void Throws() => throw new InvalidOperationException("thrown");
+            [LoadSequencer("Cancelled", "Cancelled")] private Task Cancelled() => Task.FromCanceled(new CancellationToken(true));
         }
 
         private class PrerequisiteSystem
@@ -138,11 +140,16 @@ namespace LoadingSequencer.Tests
             GroupedSystem system = new GroupedSystem();
             sequencer.RegisterOperations(system);
             TaskCompletionSource<bool> finished = OnFinished(sequencer);
+            TaskCompletionSource<bool> chained = null;
+            sequencer.RegisterFinishLoadCallback(success => chained = OnFinished(sequencer));
 
             sequencer.RunGroups(new[] { LoadSequencer.PRE_LOAD_GROUP_NAME, SystemStartAttribute.GROUP_NAME });
 
             Assert.True(WaitFor(finished));
             Assert.Equal(new[] { "Early", "Start" }, system.Ran);
+            sequencer.AutoStartNextOperations = true;
+            sequencer.Run(LoadSequencer.DEFAULT_GROUP_NAME);
+            Assert.True(WaitFor(chained));
         }
 
         [Fact]
@@ -166,6 +173,7 @@ namespace LoadingSequencer.Tests
         [Theory]
         [InlineData("Faults")]
         [InlineData("Throws")]
+        [InlineData("Cancelled")]
         public void FailingOperationFailsTheRun(string group)
         {
             LoadSequencer sequencer = new LoadSequencer() { AutoStartNextOperations = true };

@@ -424,11 +424,14 @@ namespace LoadingSequencer.Src
                     Operation op = m_operationsByName[opName];
                     op.Run(() =>
                     {
-                        if (op.ExecutingTask != null && op.ExecutingTask.IsFaulted)
+                        if (op.ExecutingTask != null && (op.ExecutingTask.IsFaulted || op.ExecutingTask.IsCanceled))
                         {
                             UnityEngine.Debug.LogError(string.Format("Error executing {0}: {1}", opName, op.ExecutingTask.Exception));
-                            m_runningOperationNames.Remove(opName);
-                            m_failedOperationNames.Add(opName);
+                            lock (m_executorStatesLock)
+                            {
+                                m_runningOperationNames.Remove(opName);
+                                m_failedOperationNames.Add(opName);
+                            }
                             TriggerCompletion();
                             return;
                         }
@@ -471,7 +474,14 @@ namespace LoadingSequencer.Src
 
         public void TriggerCompletion()
         {
-            foreach (var callback in m_OnLoaderFinished)
+            List<OnFinishedCallback> callbacks;
+            lock (m_executorStatesLock)
+            {
+                callbacks = new List<OnFinishedCallback>(m_OnLoaderFinished);
+                m_OnLoaderFinished.Clear();
+            }
+
+            foreach (var callback in callbacks)
             {
                 try
                 {
@@ -482,8 +492,6 @@ namespace LoadingSequencer.Src
                     Console.WriteLine(e);
                 }
             }
-
-            m_OnLoaderFinished.Clear();
         }
 
         public List<Operation> GetOperations(string operationGroup)

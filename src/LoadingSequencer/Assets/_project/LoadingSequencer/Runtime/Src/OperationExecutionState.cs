@@ -17,6 +17,7 @@ namespace LoadingSequencer.Src
 
         private event Action m_onCompleteEvent;
         private HashSet<string> m_CallerMemberName = new HashSet<string>();
+        private object m_pendingTasksLock = new object();
 
         public OperationExecutionState()
         {
@@ -26,48 +27,58 @@ namespace LoadingSequencer.Src
 
         public void RegisterCallback(Action onCompleteCallback)
         {
-            if (IsComplete)
+            lock (m_pendingTasksLock)
             {
-                RedExternal.RedDebug.Log("LoadSequencer", "Operation completed, invoking immediately.");
-                onCompleteCallback?.Invoke();
-            }
-            else
-            {
-                m_onCompleteEvent += onCompleteCallback;
+                if (IsComplete)
+                {
+                    RedExternal.RedDebug.Log("LoadSequencer", "Operation completed, invoking immediately.");
+                    onCompleteCallback?.Invoke();
+                }
+                else
+                {
+                    m_onCompleteEvent += onCompleteCallback;
+                }
             }
         }
 
         public void AddPendingTask([System.Runtime.CompilerServices.CallerMemberName] string callerMemberName = "",
             [System.Runtime.CompilerServices.CallerFilePath] string callerFilePath = "")
         {
-            if (!string.IsNullOrEmpty(callerMemberName))
+            lock (m_pendingTasksLock)
             {
-                if (m_CallerMemberName.Contains(callerMemberName))
+                if (!string.IsNullOrEmpty(callerMemberName))
                 {
-                    UnityEngine.Debug.LogError($"{callerMemberName} already added as a Pending Task");
-                    return;
+                    if (m_CallerMemberName.Contains(callerMemberName))
+                    {
+                        UnityEngine.Debug.LogError($"{callerMemberName} already added as a Pending Task");
+                        return;
+                    }
+                    m_CallerMemberName.Add(callerMemberName);
                 }
-                m_CallerMemberName.Add(callerMemberName);
-            }
 
-            PendingTaskCount += 1;
-            RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} adding pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+                PendingTaskCount += 1;
+                IsComplete = false;
+                RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} adding pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+            }
         }
 
         public void RemovePendingTask([System.Runtime.CompilerServices.CallerMemberName] string callerMemberName = "",
             [System.Runtime.CompilerServices.CallerFilePath] string callerFilePath = "")
         {
-            if (!string.IsNullOrEmpty(callerMemberName) && m_CallerMemberName.Contains(callerMemberName))
+            lock (m_pendingTasksLock)
             {
-                m_CallerMemberName.Remove(callerMemberName);
+                if (!string.IsNullOrEmpty(callerMemberName) && m_CallerMemberName.Contains(callerMemberName))
+                {
+                    m_CallerMemberName.Remove(callerMemberName);
+                }
+                else
+                {
+                    UnityEngine.Debug.LogError($"{callerMemberName} not registered as a Pending Task");
+                    return;
+                }
+                PendingTaskCount -= 1;
+                RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} removing pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
             }
-            else
-            {
-                UnityEngine.Debug.LogError($"{callerMemberName} not registered as a Pending Task");
-                return;
-            }
-            PendingTaskCount -= 1;
-            RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} removing pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
             Finish();
         }
 
@@ -79,8 +90,12 @@ namespace LoadingSequencer.Src
                 Finish();
                 return;
             }
-            PendingTaskCount += 1;
-            RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} adding pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+            lock (m_pendingTasksLock)
+            {
+                PendingTaskCount += 1;
+                IsComplete = false;
+                RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} adding pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+            }
             task.ContinueWith((t) =>
             {
                 UnityEngine.Debug.LogException(t.Exception);
@@ -89,25 +104,30 @@ namespace LoadingSequencer.Src
 
             task.ContinueWith((t) =>
             {
-                PendingTaskCount -= 1;
-                RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} removing pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+                lock (m_pendingTasksLock)
+                {
+                    PendingTaskCount -= 1;
+                    RedExternal.RedDebug.Log("LoadSequencer", $"{Path.GetFileNameWithoutExtension(callerFilePath)}.{callerMemberName} removing pending task count to {PendingTaskCount}\n{Environment.StackTrace}");
+                }
                 Finish();
             });
         }
         
         public bool Finish()
         {
-            if (PendingTaskCount == 0)
+            Action onCompleteEvent;
+            lock (m_pendingTasksLock)
             {
-                if (m_onCompleteEvent != null)
+                if (PendingTaskCount != 0)
                 {
-                    m_onCompleteEvent?.Invoke();
-                    m_onCompleteEvent = null;
+                    return false;
                 }
+                onCompleteEvent = m_onCompleteEvent;
+                m_onCompleteEvent = null;
                 IsComplete = true;
-                return true;
             }
-            return false;
+            onCompleteEvent?.Invoke();
+            return true;
         }
     }
 }
