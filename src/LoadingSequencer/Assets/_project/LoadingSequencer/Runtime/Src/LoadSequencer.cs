@@ -123,9 +123,8 @@ namespace LoadingSequencer.Src
 
             foreach (MethodInfo method in type.GetMethods(SYSTEM_METHODS_BINDING_FLAGS))
             {
-                foreach (var attrObj in method.GetCustomAttributes(typeof(LoadSequencerAttribute)))
+                foreach (LoadSequencerAttribute attr in method.GetCustomAttributes<LoadSequencerAttribute>())
                 {
-                    LoadSequencerAttribute attr = (LoadSequencerAttribute)attrObj;
                     string operationGroup = attr.OperationGroup;
                     string opName = !string.IsNullOrEmpty(attr.OperationName) ? attr.OperationName : type.Name + "." + method.Name;
 
@@ -233,10 +232,10 @@ namespace LoadingSequencer.Src
             lock (m_executorStatesLock)
             {
                 Reset();
-                foreach(string j in groups)
+                foreach(string group in groups)
                 {
                     List<Operation> operations;
-                    if (m_registeredOperationsByGroup.TryGetValue(j, out operations))
+                    if (m_registeredOperationsByGroup.TryGetValue(group, out operations))
                     {
                         foreach (Operation o in operations)
                         {
@@ -532,7 +531,7 @@ namespace LoadingSequencer.Src
 
             lock (m_executorStatesLock)
             {
-                List<string> dependencies = new List<string>();
+                List<string> dependencies;
                 foreach (string name in m_pendingOperationNames)
                 {
                     sb.Append("\t").AppendLine(name);
