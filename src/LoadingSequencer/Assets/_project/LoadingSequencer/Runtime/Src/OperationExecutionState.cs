@@ -16,7 +16,7 @@ namespace LoadingSequencer.Src
         public int PendingTaskCount { get; private set; }
 
         private event Action m_onCompleteEvent;
-        private HashSet<string> m_CallerMemberName = new HashSet<string>();
+        private HashSet<string> m_callerMemberNames = new HashSet<string>();
         private object m_pendingTasksLock = new object();
 
         public OperationExecutionState()
@@ -48,12 +48,12 @@ namespace LoadingSequencer.Src
             {
                 if (!string.IsNullOrEmpty(callerMemberName))
                 {
-                    if (m_CallerMemberName.Contains(callerMemberName))
+                    if (m_callerMemberNames.Contains(callerMemberName))
                     {
                         UnityEngine.Debug.LogError($"{callerMemberName} already added as a Pending Task");
                         return;
                     }
-                    m_CallerMemberName.Add(callerMemberName);
+                    m_callerMemberNames.Add(callerMemberName);
                 }
 
                 PendingTaskCount += 1;
@@ -67,9 +67,9 @@ namespace LoadingSequencer.Src
         {
             lock (m_pendingTasksLock)
             {
-                if (!string.IsNullOrEmpty(callerMemberName) && m_CallerMemberName.Contains(callerMemberName))
+                if (!string.IsNullOrEmpty(callerMemberName) && m_callerMemberNames.Contains(callerMemberName))
                 {
-                    m_CallerMemberName.Remove(callerMemberName);
+                    m_callerMemberNames.Remove(callerMemberName);
                 }
                 else
                 {
